@@ -125,6 +125,12 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
                     break;
                 }
             }
+            // No remaining row lies more than SetReadHz after the last shown one: the rows are used
+            // up, and the exhausted case above ends the replay.
+            if (tmpdata.Length == 0)
+            {
+                return DisplyInfo();
+            }
             DataTable dt = new DataTable();
             DataColumn column = new DataColumn();
             column.ColumnName = "ssKey";
@@ -138,8 +144,7 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
             {
                 DataRow row = dt.NewRow();
                 row["ssKey"] = item.Key;
-                // If no row passed the time gap, tmpdata is still empty and any key makes this
-                // index go out of range. A Seq beyond the split length fails the same way.
+                // A Seq beyond the split length makes this index go out of range.
                 row["ssValue"] = tmpdata[item.Value];
                 dt.Rows.Add(row);
             }
@@ -220,6 +225,7 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
                     dtShowDisply = dbHelper.ToDataTable();
                     // The replay restarts from the first row of the newly fetched table.
                     RowIndex = 0;
+                    date_lasttable = DateTime.MinValue;
                 }
                 buff = DisplyInfo();
 
@@ -271,6 +277,8 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
                 // Setting PlaySpeed immediately rescales Main.ReadHz through the property setter.
                 selectParameters.PlaySpeed = Convert.ToDouble(buff[2].ToString());
             }
+            // New time parameters make the next Read query the database again.
+            selectParameters.SearchCount = 0;
             return true;
         }
         /// <summary>

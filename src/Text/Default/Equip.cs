@@ -126,7 +126,7 @@ namespace Zenrolor.Equip.Display.Text.Default
                     {
                         for (int i = 0; i < len; i++)
                         {
-                            buff[i] = returnValue[i];
+                            buff[i] = returnValue[start + i];
                         }
                     }
                 }
