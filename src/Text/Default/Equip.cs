@@ -45,7 +45,7 @@ namespace Zenrolor.Equip.Display.Text.Default
             for (int i = 1; i < allvalue.Length; i++)
             {
                 // Double.Parse throws on a non-numeric field, and that exception escapes Read.
-                resultvalue[i - 1] = Double.Parse(allvalue[i]);
+                resultvalue[i - 1] = Double.Parse(allvalue[i], System.Globalization.CultureInfo.InvariantCulture);
 
             }
             return resultvalue;
