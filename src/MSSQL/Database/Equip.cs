@@ -18,7 +18,7 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
         /// <summary>
         /// 显示数据
         /// </summary>
-        private DataTable dtShowDisply = new DataTable();
+        private DataTable dtShowDisplay = new DataTable();
         /// <summary>
         /// 行索引
         /// </summary>
@@ -52,14 +52,14 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
             //刷新读取文本数据的参数
             selectParameters = new SelectParameters(this);//实例化数据库查询参数类
             // The configured rate is saved here because PlaySpeed later overwrites Main.ReadHz.
-            // DisplyInfo restores this saved value when the rows run out.
+            // DisplayInfo restores this saved value when the rows run out.
             selectParameters.SetReadHz = this.Main.ReadHz;
             foreach (Zenrolor.Equips.BaseInfo.Group group in this.Group.Values)
             {
                 foreach (Zenrolor.Equips.BaseInfo.Data data in group.Data.Values)
                 {
                     // Each channel's key is set to its name, matching the VariableName keys that
-                    // DisplyInfo emits as ssKey.
+                    // DisplayInfo emits as ssKey.
                     data.KeyName = data.Name;//将通道数据的键值设为通道名称
                 }
             }
@@ -90,12 +90,12 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
         /// 设备采集持续监听
         /// </summary>
         /// <returns>采集实时数据</returns>
-        private object[] DisplyInfo()
+        private object[] DisplayInfo()
         {
             // Rows are exhausted, so the read rate is set back to the stored base value before
             // returning null. The speed-scaled rate set through PlaySpeed is undone, and Read then
             // reports failure.
-            if (RowIndex >= dtShowDisply.Rows.Count)
+            if (RowIndex >= dtShowDisplay.Rows.Count)
             {
                 this.Main.ReadHz = selectParameters.SetReadHz;//找到原设置速率
                 return null;
@@ -106,9 +106,9 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
             // The loop counter is not used. The loop always takes the row at RowIndex, and
             // RowIndex moves forward each pass, so rows are used up in order even when they are
             // skipped.
-            for (int i = RowIndex; i < dtShowDisply.Rows.Count; i++)
+            for (int i = RowIndex; i < dtShowDisplay.Rows.Count; i++)
             {
-                DataRow row = dtShowDisply.Rows[RowIndex];
+                DataRow row = dtShowDisplay.Rows[RowIndex];
                 RowIndex++;
 
                 string tokenChar = ":";
@@ -129,7 +129,7 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
             // up, and the exhausted case above ends the replay.
             if (tmpdata.Length == 0)
             {
-                return DisplyInfo();
+                return DisplayInfo();
             }
             DataTable dt = new DataTable();
             DataColumn column = new DataColumn();
@@ -222,12 +222,12 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
                         }
                         dbHelper.CommandText = selectString;
                     }
-                    dtShowDisply = dbHelper.ToDataTable();
+                    dtShowDisplay = dbHelper.ToDataTable();
                     // The replay restarts from the first row of the newly fetched table.
                     RowIndex = 0;
                     date_lasttable = DateTime.MinValue;
                 }
-                buff = DisplyInfo();
+                buff = DisplayInfo();
 
                 if (buff == null)
                 {
