@@ -100,7 +100,6 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
                 this.Main.ReadHz = selectParameters.SetReadHz;//找到原设置速率
                 return null;
             }
-            object[] result = new object[0];//采集结果数组
             String[] tmpdata = new string[0];//临时数据组
 
             // The loop counter is not used. The loop always takes the row at RowIndex, and
@@ -149,7 +148,7 @@ namespace Zenrolor.Equip.Display.MSSQL.Database
                 dt.Rows.Add(row);
             }
 
-            result = new object[dt.Rows.Count];
+            object[] result = new object[dt.Rows.Count];//采集结果数组
             for (int j = 0; j < dt.Rows.Count; j++)
             {
                 result[j] = dt.Rows[j];

@@ -118,8 +118,7 @@ namespace Zenrolor.Equip.Display.Text.Default
                 if (success)
                 {
                     //转换数据类型
-                    object[] returnValue = new object[len];
-                    returnValue = getInfo(str_return);
+                    object[] returnValue = getInfo(str_return);
 
                     //返回
                     if (returnValue.Length >= len + start)
